@@ -342,7 +342,7 @@ namespace Amazon.Fuel.Plugin.PlatformServices_Windows.Models
         {
             var dirAcls = security.GetAccessRules(true, true, typeof(SecurityIdentifier));
 
-            var desiredPermissions = CreateAllUserAccessRule(true);
+            var desiredPermissions = CreateAllUserAccessRule(isDirectory);
 
             foreach (FileSystemAccessRule acl in dirAcls)
             {

@@ -1,0 +1,8 @@
+namespace Amazon.Fuel.Common.Contracts
+{
+    public enum ELaunchUAC
+    {
+        runas,
+        asInvoker
+    }
+}
