@@ -296,7 +296,7 @@ namespace Amazon.Fuel.Plugin.PlatformServices_Windows.Models
 
                 if (h == IntPtr.Zero)
                 {
-                    Log.Information($"[WPL] Process {proc.Id} image {proc} has no main window handle");
+                    Log.Information($"[WPL] Process {proc.Id} has no main window handle");
                     continue;
                 }
 
