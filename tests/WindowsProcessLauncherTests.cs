@@ -63,11 +63,11 @@ namespace Tests
             return result;
         }
 
-        private string[] WaitForLinks(int count)
+        private string[] WaitForLinks()
         {
             for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < 10000; Task.Delay(20).Wait())
             {
-                if (File.Exists(_links) && File.ReadAllLines(_links).Length >= count)
+                if (File.Exists(_links) && File.ReadAllLines(_links).Length > 0)
                 {
                     break;
                 }
@@ -100,7 +100,7 @@ namespace Tests
                 Path.Combine(Temp, "work"), "arg:-a", "arg:two words", "arg:-b",
                 "AMAZON_GAMES_GAME_SESSION=session-1", "AMAZON_GAMES_SDK_DLL_PATH=/sdk/AmazonGamesSDK", "FUEL_DIR=/sdk", "GAME_SESSION=session-1"
             }, File.ReadAllLines(game + ".out"));
-            Assert.Equal(new[] { "https://example.com/after" }, WaitForLinks(1));
+            Assert.Equal(new[] { "https://example.com/after" }, WaitForLinks());
             Assert.Empty(_metrics.Counters);
         }
 
@@ -132,7 +132,7 @@ namespace Tests
             WriteGame("game.sh");
             LaunchGame(new LaunchConfig.MainCommand { Command = "game.sh", PostRunLink = "file:///etc/passwd" });
             LaunchGame(new LaunchConfig.MainCommand { Command = "game.sh", PostRunLink = "http://example.com/" });
-            Assert.Equal(new[] { "http://example.com/" }, WaitForLinks(1));
+            Assert.Equal(new[] { "http://example.com/" }, WaitForLinks());
         }
 
         [Fact]
@@ -191,7 +191,7 @@ namespace Tests
         public void LaunchLinkHandsTheQuotedLinkToExplorer()
         {
             Assert.True(_launcher.LaunchLink("https://example.com/?q=\"a b\""));
-            Assert.Equal(new[] { "https://example.com/?q=%22a b%22" }, WaitForLinks(1));
+            Assert.Equal(new[] { "https://example.com/?q=%22a b%22" }, WaitForLinks());
         }
 
         [Fact]
