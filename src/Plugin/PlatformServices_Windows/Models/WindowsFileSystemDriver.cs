@@ -394,32 +394,34 @@ namespace Amazon.Fuel.Plugin.PlatformServices_Windows.Models
             try
             {
                 var info = new FileInfo(path);
-                var userIdentity = WindowsIdentity.GetCurrent();
-                var accessControlList = info.GetAccessControl();
-                var accessControlRules = accessControlList.GetAccessRules(true, true, typeof (SecurityIdentifier));
-                var groups = userIdentity.Groups;
-                bool retval = false;
-                Func<FileSystemRights, FileSystemAccessRule, bool> bothIncludeFlags =
-                    (right, rule) => (right & rule.FileSystemRights) == right;
-                foreach (FileSystemAccessRule rule in accessControlRules)
+                using (var userIdentity = WindowsIdentity.GetCurrent())
                 {
-                    if (userIdentity.User.Equals(rule.IdentityReference) ||
-                        groups.Any(g => g.Equals(rule.IdentityReference)))
+                    var accessControlList = info.GetAccessControl();
+                    var accessControlRules = accessControlList.GetAccessRules(true, true, typeof (SecurityIdentifier));
+                    var groups = userIdentity.Groups;
+                    bool retval = false;
+                    Func<FileSystemRights, FileSystemAccessRule, bool> bothIncludeFlags =
+                        (right, rule) => (right & rule.FileSystemRights) == right;
+                    foreach (FileSystemAccessRule rule in accessControlRules)
                     {
-                        if (bothIncludeFlags(rights, rule))
+                        if (userIdentity.User.Equals(rule.IdentityReference) ||
+                            groups.Any(g => g.Equals(rule.IdentityReference)))
                         {
-                            if (AccessControlType.Deny.Equals(rule.AccessControlType))
+                            if (bothIncludeFlags(rights, rule))
                             {
-                                return false;
-                            }
-                            if (AccessControlType.Allow.Equals(rule.AccessControlType))
-                            {
-                                retval = true;
+                                if (AccessControlType.Deny.Equals(rule.AccessControlType))
+                                {
+                                    return false;
+                                }
+                                if (AccessControlType.Allow.Equals(rule.AccessControlType))
+                                {
+                                    retval = true;
+                                }
                             }
                         }
                     }
+                    return retval;
                 }
-                return retval;
             }
             catch (UnauthorizedAccessException)
             {

@@ -76,6 +76,7 @@ namespace Amazon.Fuel.Plugin.PlatformServices_Windows.Models
             }
 
             var value = k.GetValue("EnableLUA");
+            k.Close();
             if (value == null)
             {
                 Log.Information("[WPL]UAC Registry value Doeesn't Exist, assuming not elevated: " + Win32PInvoke.LastError());
@@ -180,9 +181,9 @@ namespace Amazon.Fuel.Plugin.PlatformServices_Windows.Models
                 bool canKill = true;
                 foreach (ProcessThread pt in procs[i].Threads)
                 {
-                    // A process is killed only if every one of its threads reports Standby. One
-                    // non-Standby thread keeps the whole process alive.
-                    if (pt.ThreadState != ThreadState.Standby)
+                    // A process is killed only if every one of its threads is suspended (waiting with
+                    // the Suspended reason). One thread that is not keeps the whole process alive.
+                    if (pt.ThreadState != ThreadState.Wait || pt.WaitReason != ThreadWaitReason.Suspended)
                     {
                         canKill = false;
                     }
