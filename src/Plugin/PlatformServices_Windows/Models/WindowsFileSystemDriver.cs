@@ -46,8 +46,7 @@ namespace Amazon.Fuel.Plugin.PlatformServices_Windows.Models
         {
             get
             {
-                var libraryRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), Paths.PrimaryLibraryPathSubdir);
-                return libraryRoot;
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), Paths.PrimaryLibraryPathSubdir);
             }
         }
 
@@ -230,15 +229,13 @@ namespace Amazon.Fuel.Plugin.PlatformServices_Windows.Models
             bool protectPermissionsFromInheritance = true)
         {
             var directoryPermissions = inputDirectoryPermissions ?? Enumerable.Empty<FileSystemAccessRule>();
-            {
-                FuelLog.Info("Setting dir with given permissions.", new { directory, count = directoryPermissions.Count() });
-            }
+            FuelLog.Info("Setting dir with given permissions.", new { directory, count = directoryPermissions.Count() });
 
             var directoryAcl = overwriteOldPermissions ? new DirectorySecurity() : Directory.GetAccessControl(directory);
             directoryAcl.SetAccessRuleProtection(protectPermissionsFromInheritance, protectPermissionsFromInheritance);
-            foreach (var filePermission in directoryPermissions)
+            foreach (var directoryPermission in directoryPermissions)
             {
-                directoryAcl.AddAccessRule(filePermission);
+                directoryAcl.AddAccessRule(directoryPermission);
             }
 
             Directory.SetAccessControl(directory, directoryAcl);
@@ -247,18 +244,16 @@ namespace Amazon.Fuel.Plugin.PlatformServices_Windows.Models
             bool protectPermissionsFromInheritance = true)
         {
             var fileAccessRules = inputDirectoryPermissions ?? Enumerable.Empty<FileSystemAccessRule>();
-            {
-                FuelLog.Info("Setting file with given permissions.", new { filePath, count = fileAccessRules.Count() });
-            }
+            FuelLog.Info("Setting file with given permissions.", new { filePath, count = fileAccessRules.Count() });
 
-            var directoryAcl = overwriteOldPermissions ? new FileSecurity() : File.GetAccessControl(filePath);
-            directoryAcl.SetAccessRuleProtection(protectPermissionsFromInheritance, protectPermissionsFromInheritance);
+            var fileAcl = overwriteOldPermissions ? new FileSecurity() : File.GetAccessControl(filePath);
+            fileAcl.SetAccessRuleProtection(protectPermissionsFromInheritance, protectPermissionsFromInheritance);
             foreach (var filePermission in fileAccessRules)
             {
-                directoryAcl.AddAccessRule(filePermission);
+                fileAcl.AddAccessRule(filePermission);
             }
 
-            File.SetAccessControl(filePath, directoryAcl);
+            File.SetAccessControl(filePath, fileAcl);
         }
 
         public void InheritParentPermissionsOnDirectory(string directory)
@@ -293,7 +288,7 @@ namespace Amazon.Fuel.Plugin.PlatformServices_Windows.Models
 
         #region protected methods
 
-            private bool PathHasPermissions(string path, IEnumerable<FileSystemAccessRule> desiredPermissions, bool isDirectory)
+        private bool PathHasPermissions(string path, IEnumerable<FileSystemAccessRule> desiredPermissions, bool isDirectory)
         {
             FileSystemSecurity security;
             if (!isDirectory)
