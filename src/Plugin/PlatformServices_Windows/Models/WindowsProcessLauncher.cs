@@ -105,7 +105,7 @@ namespace Amazon.Fuel.Plugin.PlatformServices_Windows.Models
                 return false;
             }
 
-            if (!Win32PInvoke.OpenProcessToken(hproc, (uint)Win32PInvoke.TOKEN_QUERY, out tok))
+            if (!Win32PInvoke.OpenProcessToken(hproc, Win32PInvoke.TOKEN_QUERY, out tok))
             {
                 Log.Information("[WPL]Error opening process information for current process, assuming not admin: " + Win32PInvoke.LastError());
                 return false;
@@ -615,9 +615,9 @@ namespace Amazon.Fuel.Plugin.PlatformServices_Windows.Models
                 if (!validateAgainstReturnCodes.Contains(launchResult.ExitCode))
                 {
                     // Joins the codes with spaces for the log line only. For example, {0, 3} gives
-                    // "0  3  ".
+                    // "0 3  ".
                     string validCodesS = validateAgainstReturnCodes.Select(r => r + " ")
-                        .Aggregate((a, b) => a = (a + b) + " ");
+                        .Aggregate((a, b) => a + b + " ");
                     Log.Information(
                         $"Return code failed check: {launchResult.ExitCode}, expecting one of {validCodesS}");
                     launchResult.Status = LaunchResult.EStatus.ReturnCodeInvalid;
@@ -639,9 +639,7 @@ namespace Amazon.Fuel.Plugin.PlatformServices_Windows.Models
             Log.Information($"WindowsProcessLauncher.LaunchAsSameUser({launchFolder}, {pathToFile}, {waitForExit}, SKIP, SKIP, {hideWindow})");
             LaunchResult result = new LaunchResult();
 
-            ProcessStartInfo psi;
-
-            psi = new ProcessStartInfo(pathToFile, argsStr);
+            ProcessStartInfo psi = new ProcessStartInfo(pathToFile, argsStr);
             if (hideWindow)
             {
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
